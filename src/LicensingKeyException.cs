@@ -1,0 +1,12 @@
+using System;
+
+namespace TELTATRO.LicensingKeyKit
+{
+    public class LicensingKeyException : Exception
+    {
+        public LicensingKeyException(string msg)
+            : base(msg)
+        {
+        }
+    }
+}
