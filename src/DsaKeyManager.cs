@@ -49,8 +49,8 @@ namespace TELTATRO.LicensingKeyKit
                 csp.FromXmlString(privateKey);
                 var dataBytes = Encoding.Unicode.GetBytes(srcKey);
                 dataBytes = mHasher.ComputeHash(dataBytes);
-                var hash = Convert.ToBase64String(csp.SignData(dataBytes));
-                return InjectDividers(hash);
+                var signature = Convert.ToBase64String(csp.SignData(dataBytes));
+                return InjectDividers(signature);
             }
         }
 
@@ -59,7 +59,7 @@ namespace TELTATRO.LicensingKeyKit
             if (uiKey.Length < 30)
                 return false;
 
-            var uiKey2 = ExtractDividers(uiKey);
+            var plainKey = ExtractDividers(uiKey);
             var dataBytes = Encoding.Unicode.GetBytes(hashString);
             dataBytes = mHasher.ComputeHash(dataBytes);
 
@@ -72,7 +72,7 @@ namespace TELTATRO.LicensingKeyKit
                 var result = false;
                 try
                 {
-                    var signedData = Convert.FromBase64String(uiKey2);
+                    var signedData = Convert.FromBase64String(plainKey);
                     result = csp.VerifyData(dataBytes, signedData);
                 }
                 catch (Exception)
@@ -123,9 +123,8 @@ namespace TELTATRO.LicensingKeyKit
             for (int i = length * 2; i < text.Length; i++)
                 sig.Append(text[i]);
 
-            var sh = hash.ToString();
             signature = sig.ToString();
-            return prefix + sh;
+            return prefix + hash.ToString();
         }
 
         
@@ -201,8 +200,7 @@ namespace TELTATRO.LicensingKeyKit
                 if (dataFolder != null)
                     dataFile = dataFolder.AddFile(dataFile.Name).ToUrl();
 
-                FileLines data = null;
-                data = new FileLines();
+                var data = new FileLines();
                 if (dataFile.DoesFileExist())
                     data.Parse(dataFile);
                 
@@ -211,16 +209,15 @@ namespace TELTATRO.LicensingKeyKit
                     uniqueId = nextBase + data.LineCount;
 
                     string hashSource;
-                    int diff = uniqueId;
+                    int repeatCount = uniqueId;
                     if (prefix.StartsWith("X"))
                     {
-                        diff = 10;
-                        var now = DateTime.Now;
-                        now = now.AddDays(userCount);
-                        var oa = (int) now.ToOADate();
-                        var oadate = oa.ToString("X").PadLeft(8, '0');
+                        repeatCount = 10;
+                        var endDate = DateTime.Now.AddDays(userCount);
+                        var oaDate = (int) endDate.ToOADate();
+                        var oaDateHex = oaDate.ToString("X").PadLeft(8, '0');
                         
-                        hashSource = String.Format("{0}{1}", prefix, oadate);
+                        hashSource = String.Format("{0}{1}", prefix, oaDateHex);
                     }
                     else
                     {
@@ -230,17 +227,17 @@ namespace TELTATRO.LicensingKeyKit
                     }
 
                     // make source longer
-                    string hashSource2 = GetLongHashSource(hashSource, diff);
+                    string longHashSource = GetLongHashSource(hashSource, repeatCount);
 
-                    var dataBytes = Encoding.Unicode.GetBytes(hashSource2);
+                    var dataBytes = Encoding.Unicode.GetBytes(longHashSource);
                     dataBytes = mHasher.ComputeHash(dataBytes);
-                    var hash = Convert.ToBase64String(csp.SignData(dataBytes));
-                    var hash2 = InjectHash(hashSource, hash);
+                    var signature = Convert.ToBase64String(csp.SignData(dataBytes));
+                    var plainKey = InjectHash(hashSource, signature);
 
                     string sig;
-                    ExtractHash(hash2, out sig);
+                    ExtractHash(plainKey, out sig);
 
-                    string uiKey = InjectDividers(hash2);
+                    string uiKey = InjectDividers(plainKey);
                     keys.Add(uiKey);
                     data.AddLine(uiKey);
                 }
@@ -294,9 +291,9 @@ namespace TELTATRO.LicensingKeyKit
             if (uiKey.Length != 76)
                 return false;
 
-            var uiKey2 = ExtractDividers(uiKey);
+            var plainKey = ExtractDividers(uiKey);
             string signature;
-            string hash = ExtractHash(uiKey2, out signature);
+            string hash = ExtractHash(plainKey, out signature);
             var uniqueId = ExtractUniqueId(hash);
             var hashSource = GetLongHashSource(hash, uniqueId);
             var dataBytes = Encoding.Unicode.GetBytes(hashSource);
@@ -326,9 +323,9 @@ namespace TELTATRO.LicensingKeyKit
             if (uiKey.Length < 30)
                 return DateTime.Now;
 
-            string empty;
-            var uiKey2 = ExtractDividers(uiKey);
-            var hash = ExtractHash(uiKey2, out empty);
+            string signature;
+            var plainKey = ExtractDividers(uiKey);
+            var hash = ExtractHash(plainKey, out signature);
             string data = ExtractData(hash);
             int datevalue = 0;
             try
