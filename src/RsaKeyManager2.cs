@@ -48,8 +48,8 @@ namespace TELTATRO.LicensingKeyKit
             {
                 csp.FromXmlString(privateKey);
                 var dataBytes = Encoding.Unicode.GetBytes(srcKey);
-                var hash = Convert.ToBase64String(csp.SignData(dataBytes, mHasher));
-                return InjectDividers(hash);
+                var signature = Convert.ToBase64String(csp.SignData(dataBytes, mHasher));
+                return InjectDividers(signature);
             }
         }
 
@@ -58,7 +58,7 @@ namespace TELTATRO.LicensingKeyKit
             if (uiKey.Length < 30)
                 return false;
 
-            var uiKey2 = ExtractDividers(uiKey);
+            var plainKey = ExtractDividers(uiKey);
             var dataBytes = Encoding.Unicode.GetBytes(hashString);
             var keyXml = new XmlDocument();
             XmlDocumentWrapper.Load(keyXml, publicKeyFile);
@@ -66,7 +66,7 @@ namespace TELTATRO.LicensingKeyKit
             using (var csp = new RSACryptoServiceProvider())
             {
                 csp.FromXmlString(publicKey);
-                var signedData = Convert.FromBase64String(uiKey2);
+                var signedData = Convert.FromBase64String(plainKey);
                 return csp.VerifyData(dataBytes, mHasher, signedData);
             }
         }
@@ -109,9 +109,8 @@ namespace TELTATRO.LicensingKeyKit
             for (int i = 20; i < input.Length; i++)
                 sig.Append(input[i]);
 
-            var sh = hash.ToString();
             signature = sig.ToString();
-            return sh;
+            return hash.ToString();
         }
 
         private int ExtractUniqueId(string input)
@@ -167,13 +166,13 @@ namespace TELTATRO.LicensingKeyKit
                     var userCountStr = userCount.ToString().PadLeft(3, '0');
                     var hashSource = String.Format("{0}{1}", uniqueIdStr, userCountStr);
                     var dataBytes = Encoding.Unicode.GetBytes(hashSource);
-                    var hash = Convert.ToBase64String(csp.SignData(dataBytes, mHasher));
-                    var hash2 = InjectHash(hashSource, hash);
+                    var signature = Convert.ToBase64String(csp.SignData(dataBytes, mHasher));
+                    var plainKey = InjectHash(hashSource, signature);
 
                     string sig;
-                    ExtractHash(hash2, out sig);
+                    ExtractHash(plainKey, out sig);
 
-                    string uiKey = InjectDividers(hash2);
+                    string uiKey = InjectDividers(plainKey);
                     keys.Add(uiKey);
                     data.AddLine(uiKey);
                 }
@@ -220,10 +219,10 @@ namespace TELTATRO.LicensingKeyKit
             if (uiKey.Length < 30)
                 return false;
 
-            var uiKey2 = ExtractDividers(uiKey);
+            var plainKey = ExtractDividers(uiKey);
 
             string signature;
-            string hash = ExtractHash(uiKey2, out signature);
+            string hash = ExtractHash(plainKey, out signature);
             var dataBytes = Encoding.Unicode.GetBytes(hash);
             var keyXml = new XmlDocument();
             XmlDocumentWrapper.Load(keyXml, publicKeyFile);
